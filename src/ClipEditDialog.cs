@@ -31,7 +31,7 @@ internal sealed class ClipEditDialog : Form
       Ui.Row(grid, Ui.Label(clip.Kind == ClipKind.Title ? "Title text" : "Clip name", bold: true), 28);
       Ui.Row(grid, name, clip.Kind == ClipKind.Title ? 65 : 32);
 
-      if (clip.Kind == ClipKind.Image)
+      if (clip.Kind == ClipKind.Video)
       {
          var framing = new ComboBox
          {

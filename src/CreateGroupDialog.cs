@@ -3,7 +3,7 @@ namespace SlideStudio;
 internal sealed class CreateGroupDialog : Form
 {
     private readonly CheckedListBox choices = new() { Dock = DockStyle.Fill, CheckOnClick = true, BackColor = Ui.Dark, ForeColor = Ui.Text, DisplayMember = nameof(Layer.Name) };
-    private readonly TextBox name = new() { Dock = DockStyle.Fill, PlaceholderText = "Group name" };
+    private readonly TextBox name = new() { Dock = DockStyle.Fill };
 
     /// <summary>
     /// These are the scene's own layer objects, which Capture and Bind rely on.

@@ -33,7 +33,7 @@ public static class Exporter
     }
 
     public static void Write(string path, Scene s, Assets a, double time,
-        IProgress<int> progress, CancellationToken token)
+        IProgress<int>? progress, CancellationToken token = default)
     {
         var ext = Path.GetExtension(path).ToLowerInvariant();
         ProjectFile.Atomic(path, tmp =>

@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Form
     /// <summary>
     /// Puts an image into <paramref name="target"/>, or adds it as a new layer, centred on <paramref name="center"/> when given.
     /// </summary>
-    internal void ApplyArtwork(string path, Layer? target, PointF? center = null)
+    internal void ApplyArtwork(string path, Layer? target = null, PointF? center = null)
     {
         // Locked layers refuse new artwork unless they are picture frames. The canvas background,
         // which is always a locked frame, can therefore still be replaced.

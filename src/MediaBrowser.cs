@@ -20,7 +20,6 @@ internal sealed class MediaBrowser : Form
     private readonly TextBox search = new()
     {
         Dock = DockStyle.Fill,
-        PlaceholderText = "Search filenames or folders",
         AccessibleName = "Search media"
     };
     private readonly ComboBox type = new()
@@ -511,8 +510,7 @@ internal sealed class MediaBrowser : Form
     {
         using var dialog = new FolderBrowserDialog
         {
-            Description = "Choose a media folder",
-            UseDescriptionForTitle = true
+            Description = "Choose a media folder"
         };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         // The trailing separator is removed so the stored root compares equal to the paths used in

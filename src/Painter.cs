@@ -148,7 +148,7 @@ public static class Painter {
         if (l.Kind == LayerKind.Ellipse) { g.FillEllipse(brush, r); return; }
         using var font = new Font(l.Font, l.Size, l.Bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
         using var family = font.FontFamily;
-        using var format = new StringFormat(StringFormat.GenericTypographic) { Alignment = l.Align,
+        using var format = new StringFormat(StringFormat.GenericTypographic) { Alignment = (StringAlignment)l.Align,
             Trimming = StringTrimming.None };
         using var path = new GraphicsPath();
         path.AddString(l.Text, family, (int)font.Style, l.Size, r, format);

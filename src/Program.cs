@@ -389,7 +389,7 @@ static class Program {
                     !Equals(lockedAnimation.SelectedItem, "Pulse (repeat)"))
                     throw new Exception("Locked chip animation controls are unavailable.");
                 lockedAnimation.SelectedItem = "None";
-                if (lockedArtwork.Effect != MotionKind.None) throw new Exception("Could not disable the chip animation.");
+                if (lockedArtwork.Effect != Entrance.None) throw new Exception("Could not disable the chip animation.");
                 lockedAnimation.SelectedItem = "Pulse (repeat)";
                 // The check below expects undo to restore Seconds to 1.08, the value before this
                 // change.
@@ -531,7 +531,7 @@ static class Program {
             // A ready.txt left from an earlier run would end the wait immediately, so the folder
             // must be fresh.
             Require(!File.Exists(Path.Combine(folder, "ready.txt")), "Choose a fresh verification directory.");
-            ProcessStartInfo start = new(Environment.ProcessPath!) { UseShellExecute = false,
+            ProcessStartInfo start = new(Application.ExecutablePath) { UseShellExecute = false,
                 CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
             string childTemp = Directory.CreateDirectory(Path.Combine(folder, "Child temp")).FullName;
             // Child workspaces go under this folder so the cleanup check below can count them.

@@ -137,7 +137,7 @@ static class RecoveryStore
                             source.CopyTo(output);
                         }
                     }
-                    ProjectFile.Open(temporary).Scene.Dispose();
+                    ProjectFile.Open(temporary).Assets.Dispose();
                     // The whole project is validated in temporary file before it appears at the chosen destination.
                 }
                 // Move without overwrite throws if a file appeared at the destination meanwhile.

@@ -64,7 +64,7 @@ internal static class ReusableGroups
             // 1080×1080 gives x 0.5625 and y 1, so scale is 0.5625.
             var xScale = destination.Width / (float)source.Width;
             var yScale = destination.Height / (float)source.Height;
-            var scale = MathF.Min(xScale, yScale);
+            var scale = Math.Min(xScale, yScale);
             var box = Bounds(incoming);
             // The box centre is mapped per axis, then half the uniformly scaled size is removed.
             // Example: X 960, W 200, xScale 0.5, scale 0.5 gives 1060×0.5 − 50 = 480.

@@ -18,7 +18,7 @@ internal sealed class Clip {
     public TextShadow Shadow { get; set; } public MotionKind Motion { get; set; } public int Strength { get; set; } = 50; public int EntranceFrames { get; set; } = 15;
     public bool WhipSlide { get; set; } public int MotionOffset { get; set; } public int MotionSpan { get; set; }
     [JsonIgnore] public bool HasMotion => Kind != ClipKind.Music && (Motion != MotionKind.None || WhipSlide);
-    [JsonIgnore] public bool IsVisual => Kind == ClipKind.Video || Kind == ClipKind.Title || Kind == ClipKind.Slide;
+    [JsonIgnore] public bool IsVisual => Kind == ClipKind.Video || Kind == ClipKind.Photo || Kind == ClipKind.Slide;
     [JsonIgnore] public bool IsTimedSource => Kind == ClipKind.Video || Kind == ClipKind.Music || Kind == ClipKind.Slide;
     [JsonIgnore] public int Track => IsVisual ? 0 : Kind == ClipKind.Music ? 2 : 1;
     /// <summary>
@@ -103,7 +103,7 @@ internal sealed class VideoWorkspace : IDisposable {
         } } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
     public string PathFor(string file) => Path.Combine(Folder, file);
-    public void Save(string path, VideoProject project, CancellationToken token) => SaveFrom(path, project, file => File.OpenRead(PathFor(file)), token);
+    public void Save(string path, VideoProject project, CancellationToken token = default) => SaveFrom(path, project, file => File.OpenRead(PathFor(file)), token);
     internal static void SaveFrom(string path, VideoProject project, Func<string, Stream> open, CancellationToken token) {
         project.Validate();
         ProjectFile.Atomic(path, tmp => { using var a = ZipFile.Open(tmp, ZipArchiveMode.Create);
@@ -114,7 +114,7 @@ internal sealed class VideoWorkspace : IDisposable {
             token.ThrowIfCancellationRequested(); });
     }
     internal static IEnumerable<string> MediaFiles(VideoProject p) => p.Items.Where(c => c.Kind != ClipKind.Title).Select(c => c.File).Distinct();
-    public VideoProject Open(string path, CancellationToken token) { using var a = ZipFile.OpenRead(path); using var j = (a.GetEntry("timeline.json") ?? throw new InvalidDataException("Missing timeline.")).Open();
+    public VideoProject Open(string path, CancellationToken token = default) { using var a = ZipFile.OpenRead(path); using var j = (a.GetEntry("timeline.json") ?? throw new InvalidDataException("Missing timeline.")).Open();
         var p = JsonSerializer.Deserialize<VideoProject>(j) ?? throw new InvalidDataException("Empty timeline.");
         p.Validate();
         // CreateNew throws if the file already exists in this workspace.

@@ -20,7 +20,7 @@ internal static class VideoRenderer
     static string Seconds(int frames) => (frames / 30.0).ToString("0.#########", Inv);
 
     internal static async Task<string> Tool(string tool, IEnumerable<string> args,
-        CancellationToken token, Action<string>? progress = null)
+        CancellationToken token = default, Action<string>? progress = null)
     {
         token.ThrowIfCancellationRequested();
         var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Encoder", tool + ".exe"))
@@ -58,8 +58,8 @@ internal static class VideoRenderer
         return output.ToString();
     }
 
-    public static async Task<Clip> Import(string path, VideoWorkspace workspace, ClipKind? requested,
-        CancellationToken token)
+    public static async Task<Clip> Import(string path, VideoWorkspace workspace, ClipKind? requested = null,
+        CancellationToken token = default)
     {
         var extension = Path.GetExtension(path).ToLowerInvariant();
         var kind = extension switch
@@ -77,10 +77,10 @@ internal static class VideoRenderer
         try
         {
             // Copy through a private stream handle, never through the user's chosen path again.
-            await using (var source = File.OpenRead(path))
+            using (var source = File.OpenRead(path))
             {
                 // CreateNew fails rather than overwrite an existing workspace file.
-                await using var target = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81_920, true);
+                using var target = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81_920, true);
                 await source.CopyToAsync(target, token).ConfigureAwait(false);
             }
             if (kind == ClipKind.Slide)
@@ -195,7 +195,7 @@ internal static class VideoRenderer
     }
 
     public static async Task Render(VideoProject p, VideoWorkspace ws, string output,
-        IProgress<int> progress, CancellationToken token)
+        IProgress<int>? progress = null, CancellationToken token = default)
     {
         p.Validate();
         if (p.End == 0) throw new InvalidDataException("Import media or add a title first.");

@@ -1062,7 +1062,7 @@ internal sealed class VideoWindow : Form
   /// All files are imported before the timeline changes, so a cancel or failure partway through
   /// adds no clips.
   /// </summary>
-  internal async Task ImportAsync(string[] paths, ClipKind? kind, int? dropFrame = null)
+  internal async Task ImportAsync(string[] paths, ClipKind? kind = null, int? dropFrame = null)
   {
     if (busyCancel != null || paths.Length == 0) return;
     using var operation = BeginBusy("Importing media…");
