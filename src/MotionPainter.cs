@@ -70,8 +70,8 @@ public static class MotionPainter {
             using var attributes = new ImageAttributes();
             attributes.SetWrapMode(WrapMode.TileFlipXY);
             if (alpha < 1) attributes.SetColorMatrix(new ColorMatrix { Matrix33 = alpha });
-            g.DrawImage(image, [new(-w / 2, -h / 2), new(w / 2, -h / 2), new(-w / 2, h / 2)],
-                new RectangleF(0, 0, image.Width, image.Height), GraphicsUnit.Pixel, attributes);
+            Painter.DrawImage(g, image, [new(-w / 2, -h / 2), new(w / 2, -h / 2), new(-w / 2, h / 2)],
+                new RectangleF(0, 0, image.Width, image.Height), attributes, alpha);
         } finally {
             g.Restore(state);
             split?.Dispose();

@@ -126,6 +126,30 @@ public static class Painter {
         } finally { g.Restore(saved); }
     }
 
+    static readonly bool Mono = Type.GetType("Mono.Runtime") != null;
+
+    /// <summary>
+    /// Draws the source rectangle onto the parallelogram of three points. libgdiplus (Mono's GDI+)
+    /// misplaces this DrawImage overload under a scale transform and blends the picture's edges
+    /// with transparency whatever the wrap mode, so there the picture is filled in as a texture
+    /// that mirrors at its edges, faded by alpha first.
+    /// </summary>
+    internal static void DrawImage(Graphics g, Image image, PointF[] points, RectangleF source, ImageAttributes attributes, float alpha) {
+        if (!Mono) { g.DrawImage(image, points, source, GraphicsUnit.Pixel, attributes); return; }
+        Bitmap? faded = null;
+        try {
+            if (alpha < 1) {
+                faded = new Bitmap(Math.Max(1, (int)Math.Ceiling(source.Width)), Math.Max(1, (int)Math.Ceiling(source.Height)), PixelFormat.Format32bppPArgb);
+                using (var fg = Graphics.FromImage(faded))
+                    fg.DrawImage(image, new Rectangle(0, 0, faded.Width, faded.Height), source.X, source.Y, source.Width, source.Height, GraphicsUnit.Pixel, attributes);
+                image = faded; source = new RectangleF(0, 0, faded.Width, faded.Height);
+            }
+            using var brush = new TextureBrush(image, WrapMode.TileFlipXY, source);
+            brush.Transform = new Matrix(new RectangleF(0, 0, source.Width, source.Height), points);
+            g.FillPolygon(brush, [points[0], points[1], new(points[1].X + points[2].X - points[0].X, points[1].Y + points[2].Y - points[0].Y), points[2]]);
+        } finally { faded?.Dispose(); }
+    }
+
     private static void DrawContent(Graphics g, RectangleF r, Layer l, Assets a, double elapsed, float alpha) {
         if (l.Kind == LayerKind.Image) {
             var img = a[l.Asset].At(elapsed);
@@ -138,8 +162,8 @@ public static class Painter {
             if (alpha < 1) attributes.SetColorMatrix(new ColorMatrix { Matrix33 = alpha });
             // This overload is the one that takes a float source rectangle together with
             // ImageAttributes.
-            g.DrawImage(img, [new(bounds.Left, bounds.Top), new(bounds.Right, bounds.Top),
-                new(bounds.Left, bounds.Bottom)], source, GraphicsUnit.Pixel, attributes);
+            DrawImage(g, img, [new(bounds.Left, bounds.Top), new(bounds.Right, bounds.Top),
+                new(bounds.Left, bounds.Bottom)], source, attributes, alpha);
             return;
         }
         int a8 = (int)Math.Round(alpha * 255);

@@ -393,7 +393,7 @@ static class Program {
                 lockedAnimation.SelectedItem = "Pulse (repeat)";
                 // The check below expects undo to restore Seconds to 1.08, the value before this
                 // change.
-                win.All().OfType<NumericUpDown>().Single(n => n.DecimalPlaces == 2).Value = 0.24M;
+                win.All().OfType<NumericUpDown>().Single(n => n.DecimalPlaces == 2).Value = 2.4M;
                 int ChipRed(double t) {
                     using Bitmap frame = Painter.Frame(win.Scene, win.Art, t);
                     return frame.GetPixel(1077, 202).R;

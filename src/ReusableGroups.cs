@@ -99,7 +99,7 @@ internal static class ReusableGroups
         using var image = new Bitmap(group.Width, group.Height, PixelFormat.Format32bppPArgb);
         using (var graphics = Graphics.FromImage(image))
         {
-            Painter.Draw(graphics, group, assets, new Rectangle(0, 0, image.Width, image.Height), time);
+            Painter.Draw(graphics, group, assets, new Rectangle(0, 0, image.Width, image.Height), time, false);
         }
         var crop = VisibleBounds(image);
         if (crop.IsEmpty)

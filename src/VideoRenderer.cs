@@ -138,12 +138,12 @@ internal static class VideoRenderer
 
     /// <summary>
     /// Fill scales up and crops the overflow; fit scales down and pads evenly. Even sizes suit
-    /// yuv420p.
+    /// yuv420p. setsar=1 stands for scale's reset_sar, which the ffmpeg 5 of this machine lacks.
     /// </summary>
     internal static string FrameFilter(int w, int h, bool fill)
         => fill
-            ? $"scale={w}:{h}:force_original_aspect_ratio=increase:force_divisible_by=2:reset_sar=1,crop={w}:{h}"
-            : $"scale={w}:{h}:force_original_aspect_ratio=decrease:force_divisible_by=2:reset_sar=1,pad={w}:{h}:(ow-iw)/2:(oh-ih)/2";
+            ? $"scale={w}:{h}:force_original_aspect_ratio=increase:force_divisible_by=2,setsar=1,crop={w}:{h}"
+            : $"scale={w}:{h}:force_original_aspect_ratio=decrease:force_divisible_by=2,setsar=1,pad={w}:{h}:(ow-iw)/2:(oh-ih)/2";
 
     internal static Rectangle TitleImage(string path, Clip c, int w, int h)
     {
@@ -325,7 +325,7 @@ internal static class VideoRenderer
                 else if (c.Kind == ClipKind.Logo)
                 {
                     // Logos are shrunk to fit within a third of the frame in each direction.
-                    filters.Add($"[{overlay}]scale={p.Width / 3}:{p.Height / 3}:force_original_aspect_ratio=decrease:reset_sar=1,format=rgba[logo{i}]");
+                    filters.Add($"[{overlay}]scale={p.Width / 3}:{p.Height / 3}:force_original_aspect_ratio=decrease,setsar=1,format=rgba[logo{i}]");
                     overlay = $"logo{i}";
                 }
                 else { x = "0"; y = "0"; }
@@ -339,9 +339,9 @@ internal static class VideoRenderer
             filters.Add(string.Concat(audios) + $"amix=inputs={audios.Count}:duration=first:normalize=0,alimiter=level=false:latency=1,atrim=end_sample={p.End * 1600L}[mix]");
             string script = Path.Combine(job, "filters.txt");
             await File.WriteAllTextAsync(script, string.Join(";\n", filters), token).ConfigureAwait(false);
-            // The leading slash makes ffmpeg read the filtergraph from the script file, not the
-            // command line.
-            args.AddRange(["-/filter_complex", script, "-map", "[" + video + "]", "-map", "[mix]", "-t", end,
+            // ffmpeg reads the filtergraph from the script file, not the command line. The
+            // ffmpeg 5 of this machine's packages knows only -filter_complex_script for that.
+            args.AddRange(["-filter_complex_script", script, "-map", "[" + video + "]", "-map", "[mix]", "-t", end,
                 "-c:v", "libx264", "-threads", "4", "-preset", "veryfast", "-crf", "18", "-pix_fmt", "yuv420p", "-c:a", "aac", "-b:a", "192k", "-ar", "48000", "-movflags", "+faststart",
                 "-f", "mp4", output]);
             await Tool("ffmpeg", args, token, line =>
