@@ -35,10 +35,11 @@ sealed class LibraryPreview : Form
             {
                 if (item.Video)
                 {
-                    Core.Initialize(Path.Combine(AppContext.BaseDirectory, "libvlc", "win-x64"));
+                    Vlc.Initialize();
                     engine = new LibVLC("--no-video-title-show", "--no-osd");
                     player = new MediaPlayer(engine)
-                        { Hwnd = surface.Handle, EnableHardwareDecoding = false, EnableMouseInput = false };
+                        { EnableHardwareDecoding = false, EnableMouseInput = false };
+                    Vlc.Show(player, surface);
                     using var media = new Media(engine, item.Path, FromType.FromPath);
                     if (!player.Play(media)) throw new IOException("Could not play this clip.");
                     timer.Start();

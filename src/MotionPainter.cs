@@ -45,15 +45,16 @@ public static class MotionPainter {
                 dy = .03f * s * h * (float)Math.Sin(t * Math.PI / 2 + 1);
                 break;
             case MotionKind.Pulse:
-                // Breathes up to 12% larger every 1.6 s.
-                scale = 1 + .12f * s * (float)(.5 - .5 * Math.Cos(t * 2 * Math.PI / 1.6));
+                // Breathes 6% smaller and larger every 1.6 s.
+                scale = 1 + .06f * s * (float)Math.Sin(t * 2 * Math.PI / 1.6);
                 break;
         }
         if (fill) {
-            // A turned or shifted box still covers its frame when scaled by these factors.
+            // A turned or shifted box still covers its frame when scaled by these factors, and it
+            // never shrinks below the frame.
             double turn = Math.Abs(angle) * Math.PI / 180;
             float cover = (float)(Math.Cos(turn) + Math.Max(w / h, h / w) * Math.Sin(turn));
-            scale *= cover * (1 + 2 * Math.Max(Math.Abs(dx) / w, Math.Abs(dy) / h));
+            scale = Math.Max(1, scale) * cover * (1 + 2 * Math.Max(Math.Abs(dx) / w, Math.Abs(dy) / h));
         }
         if (t < entrance) {
             // An ease-out from one box width (inside a frame) or from past the left edge.

@@ -677,14 +677,14 @@ internal sealed class VideoWindow : Form
       if (closing || ticket != request || busyCancel != null) return;
       if (player == null)
       {
-        // The native engine is created lazily on the first preview, from the libvlc folder shipped
-        // beside the app.
-        Core.Initialize(Path.Combine(AppContext.BaseDirectory, "libvlc", "win-x64"));
+        // The native engine is created lazily on the first preview.
+        Vlc.Initialize();
         vlc = new LibVLC("--no-video-title-show", "--no-osd", "--no-snapshot-preview");
         // Mouse and key input are disabled so clicks and keys such as Space reach this form
         // instead of the native video window.
-        player = new MediaPlayer(vlc) { Hwnd = screen.Handle, EnableHardwareDecoding = false,
+        player = new MediaPlayer(vlc) { EnableHardwareDecoding = false,
                                         EnableMouseInput = false, EnableKeyInput = false };
+        Vlc.Show(player, screen);
       }
       bool sameFile = path == loaded;
       // Reuse requires the same file, no open in progress and a live Paused or Playing state.
