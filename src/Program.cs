@@ -537,6 +537,7 @@ static class Program {
             // Child workspaces go under this folder so the cleanup check below can count them.
             start.Environment["TEMP"] = childTemp;
             start.Environment["TMP"] = childTemp;
+            start.Environment["TMPDIR"] = childTemp;
             start.ArgumentList.Add("--verify-recovery-child");
             start.ArgumentList.Add(folder);
             using (Process child = Process.Start(start) ?? throw new IOException("Cannot start crash test.")) {

@@ -16,8 +16,8 @@ static class RecoveryStore
     /// <summary>
     /// FileShare.None makes this open fail with IOException while another window holds the copy.
     /// </summary>
-    internal static FileStream Lock(string folder) => new(
-        Path.Combine(folder, "session.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+    internal static FileStream Lock(string folder) => ExclusiveFile.Open(
+        Path.Combine(folder, "session.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite);
 
     static RecoveryDocument Read(string folder)
     {
@@ -69,7 +69,7 @@ static class RecoveryStore
             // Reparse points are never followed, and folders touched within the last day may still
             // be mid-write.
             if ((File.GetAttributes(folder) & FileAttributes.ReparsePoint) != 0 || Directory.GetLastWriteTimeUtc(folder) > DateTime.UtcNow.AddDays(-1)) return;
-            using var stream = new FileStream(Path.Combine(folder, "session.lock"), FileMode.Open, FileAccess.Read, FileShare.None);
+            using var stream = ExclusiveFile.Open(Path.Combine(folder, "session.lock"), FileMode.Open, FileAccess.Read);
             // The manifest is checked again under the lock because it may have appeared after the
             // first check.
             if (stream.ReadByte() != 1 || File.Exists(Path.Combine(folder, Manifest))) return;

@@ -85,7 +85,7 @@ internal sealed class VideoWorkspace : IDisposable {
         Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "SOLVERO-Clip-" + Guid.NewGuid().ToString("N"))).FullName;
         // The marker stays open with no sharing for the workspace's lifetime. CleanAbandoned uses
         // this to tell a live folder from one left behind by a process that has exited.
-        lease = new FileStream(PathFor(Marker), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
+        lease = ExclusiveFile.Open(PathFor(Marker), FileMode.CreateNew, FileAccess.ReadWrite);
     }
     internal static void CleanAbandoned(string tempRoot) {
         try { foreach (string d in Directory.EnumerateDirectories(tempRoot, "SOLVERO-Clip-*")) {
@@ -97,7 +97,7 @@ internal sealed class VideoWorkspace : IDisposable {
                 // This open only tests the lease. It throws while another workspace holds the
                 // marker, or when the marker is missing, so such folders are skipped. The stream
                 // closes before the delete.
-                using (new FileStream(Path.Combine(d, Marker), FileMode.Open, FileAccess.Read, FileShare.None)) { }
+                using (ExclusiveFile.Open(Path.Combine(d, Marker), FileMode.Open, FileAccess.Read)) { }
                 Directory.Delete(d, true);
             } catch (IOException) { } catch (UnauthorizedAccessException) { }
         } } catch (IOException) { } catch (UnauthorizedAccessException) { }
