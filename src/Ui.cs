@@ -23,7 +23,7 @@ public static class Ui
     /// A height of 0 makes the row take the remaining space, and any other height is fixed in
     /// pixels. Each row is appended below the last.
     /// </summary>
-    public static void Row(TableLayoutPanel grid, Control c, int height = 36, int span = 1)
+    public static void Row(TableLayoutPanel grid, Control c, int height = 0, int span = 1)
     { var i = grid.RowCount++; grid.RowStyles.Add(height == 0 ? new RowStyle(SizeType.Percent, 100) : new RowStyle(SizeType.Absolute, height)); grid.Controls.Add(c, 0, i); if (span > 1) grid.SetColumnSpan(c, span); }
     /// <summary>
     /// The same row with its cell spelled as a GrowStyle; without a height the row takes the
