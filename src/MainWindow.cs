@@ -625,7 +625,9 @@ public sealed partial class MainWindow : Form
 
     internal static void OpenManual(Form owner)
     {
-        try { System.Diagnostics.Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "SOLVERO Slide Studio User Manual.pdf")) { UseShellExecute = true }); }
+        var manual = Path.Combine(AppContext.BaseDirectory, "SOLVERO Slide Studio User Manual.pdf");
+        // Mono's shell execute runs the file itself; elsewhere than Windows the desktop's opener does.
+        try { System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT ? new ProcessStartInfo(manual) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + manual + "\"") { UseShellExecute = false }); }
         catch (Exception ex) { MessageBox.Show(owner, ex.Message, "User manual"); }
     }
 
