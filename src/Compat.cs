@@ -4,6 +4,11 @@ namespace SlideStudio;
 // the Polyfill package covers.
 static class Compat
 {
+    /// <summary>
+    /// Elsewhere Mono's WinForms, libgdiplus and the system's libraries stand behind the framework.
+    /// </summary>
+    internal static bool Windows => Environment.OSVersion.Platform == PlatformID.Win32NT;
+
     extension(float)
     {
         public static bool IsFinite(float f) => !float.IsNaN(f) && !float.IsInfinity(f);

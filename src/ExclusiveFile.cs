@@ -18,7 +18,7 @@ static class ExclusiveFile
     internal static FileStream Open(string path, FileMode mode, FileAccess access)
     {
         var stream = new FileStream(path, mode, access, FileShare.None);
-        if (Environment.OSVersion.Platform == PlatformID.Win32NT ||
+        if (Compat.Windows ||
             flock((int)stream.SafeFileHandle.DangerousGetHandle(), LockExclusive | LockNonBlocking) == 0) return stream;
         stream.Dispose();
         throw new IOException("Another running instance is using " + path + ".");

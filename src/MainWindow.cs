@@ -627,7 +627,7 @@ public sealed partial class MainWindow : Form
     {
         var manual = Path.Combine(AppContext.BaseDirectory, "SOLVERO Slide Studio User Manual.pdf");
         // Mono's shell execute runs the file itself; elsewhere than Windows the desktop's opener does.
-        try { System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT ? new ProcessStartInfo(manual) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + manual + "\"") { UseShellExecute = false }); }
+        try { System.Diagnostics.Process.Start(Compat.Windows ? new ProcessStartInfo(manual) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + manual + "\"") { UseShellExecute = false }); }
         catch (Exception ex) { MessageBox.Show(owner, ex.Message, "User manual"); }
     }
 

@@ -126,16 +126,14 @@ public static class Painter {
         } finally { g.Restore(saved); }
     }
 
-    static readonly bool Mono = Type.GetType("Mono.Runtime") != null;
-
     /// <summary>
-    /// Draws the source rectangle onto the parallelogram of three points. libgdiplus (Mono's GDI+)
-    /// misplaces this DrawImage overload under a scale transform and blends the picture's edges
-    /// with transparency whatever the wrap mode, so there the picture is filled in as a texture
-    /// that mirrors at its edges, faded by alpha first.
+    /// Draws the source rectangle onto the parallelogram of three points. libgdiplus (Mono's GDI+
+    /// off Windows) misplaces this DrawImage overload under a scale transform and blends the
+    /// picture's edges with transparency whatever the wrap mode, so there the picture is filled in
+    /// as a texture that mirrors at its edges, faded by alpha first.
     /// </summary>
     internal static void DrawImage(Graphics g, Image image, PointF[] points, RectangleF source, ImageAttributes attributes, float alpha) {
-        if (!Mono) { g.DrawImage(image, points, source, GraphicsUnit.Pixel, attributes); return; }
+        if (Compat.Windows) { g.DrawImage(image, points, source, GraphicsUnit.Pixel, attributes); return; }
         Bitmap? faded = null;
         try {
             if (alpha < 1) {

@@ -14,7 +14,8 @@ static class RecoveryStore
     internal static string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SOLVERO Software", "Slide Studio", "Recovery");
 
     /// <summary>
-    /// FileShare.None makes this open fail with IOException while another window holds the copy.
+    /// The exclusive open fails with IOException while another window or running instance holds the
+    /// copy.
     /// </summary>
     internal static FileStream Lock(string folder) => ExclusiveFile.Open(
         Path.Combine(folder, "session.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite);

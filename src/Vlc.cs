@@ -9,17 +9,15 @@ namespace SlideStudio;
 /// </summary>
 static class Vlc
 {
-    static bool Windows => Environment.OSVersion.Platform == PlatformID.Win32NT;
-
     internal static void Initialize()
     {
-        if (Windows) Core.Initialize(Path.Combine(AppContext.BaseDirectory, "libvlc", "win-x64"));
+        if (Compat.Windows) Core.Initialize(Path.Combine(AppContext.BaseDirectory, "libvlc", "win-x64"));
         else Core.Initialize();
     }
 
     internal static void Show(MediaPlayer player, Control surface)
     {
-        if (Windows) player.Hwnd = surface.Handle;
+        if (Compat.Windows) player.Hwnd = surface.Handle;
         else player.XWindow = (uint)surface.Handle;
     }
 }
