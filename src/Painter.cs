@@ -176,7 +176,7 @@ public static class Painter {
         path.AddString(l.Text, family, (int)font.Style, l.Size, r, format);
         // The shadow is drawn before the clip, so it can extend past r.
         HeadlineStyle.DrawShadow(g, path, l.Shadow, alpha, l.Outline);
-        g.SetClip(r);
+        g.SetClip(r, CombineMode.Intersect);
         if (l.Outline > 0) {
             // The pen is twice the outline width because the fill covers the inner half of the
             // stroke.

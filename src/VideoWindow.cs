@@ -1177,10 +1177,10 @@ internal sealed class VideoWindow : Form
   void Switch(VideoProject p, VideoWorkspace ws, string? path)
   {
     autosave.Clear();
+    Project = p;
     InvalidatePreview();
     ReleaseLater(workspace);
     workspace = ws;
-    Project = p;
     projectPath = path;
     selected = p.Items.FirstOrDefault()?.Id;
     head = 0;

@@ -85,6 +85,22 @@ public sealed class RuleTests : IDisposable
     }
 
     [Fact]
+    public void A_wiped_text_layer_shows_its_eased_part_and_text_stays_on_the_canvas()
+    {
+        // At 1 s of a 4 s wipe the ease-out shows 0.4375 of the 400 px box: 175 px.
+        Layer wiped = new() { Text = "MMMMMMMMMMMM", Font = "DejaVu Sans", Size = 80, X = 0, Y = 0, W = 400, H = 100, Effect = Entrance.Wipe, Seconds = 4 };
+        Layer spilling = new() { Text = "MMMMMMMMMMMM", Font = "DejaVu Sans", Size = 80, X = 200, Y = 100, W = 600, H = 100 };
+        Scene scene = new() { Width = 400, Height = 200, Layers = [wiped, spilling] };
+        using Assets assets = new();
+        using Bitmap frame = new(500, 300);
+        using (var g = Graphics.FromImage(frame)) Painter.Draw(g, scene, assets, new RectangleF(50, 50, 400, 200), 1.0, false);
+        bool Painted(int x, int y) => frame.GetPixel(x, y).A > 0;
+        Assert.Contains(Enumerable.Range(50, 170), x => Enumerable.Range(50, 100).Any(y => Painted(x, y)));
+        Assert.DoesNotContain(Enumerable.Range(228, 222), x => Enumerable.Range(50, 100).Any(y => Painted(x, y)));
+        Assert.DoesNotContain(Enumerable.Range(450, 50), x => Enumerable.Range(0, 300).Any(y => Painted(x, y)));
+    }
+
+    [Fact]
     public void The_library_finds_media_by_relative_path_and_tells_folders_apart()
     {
         string root = Directory.CreateDirectory(Path.Combine(folder, "linked")).FullName;
