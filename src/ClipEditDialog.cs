@@ -10,14 +10,7 @@ internal sealed class ClipEditDialog : Form
       // Edits go to a copy, so cancelling leaves the caller's clip untouched; the caller reads
       // Result only after OK.
       Result = clip.Copy();
-      Ui.FormStyle(this);
-      Text = "Edit clip";
-      ShowInTaskbar = false;
-      FormBorderStyle = FormBorderStyle.FixedDialog;
-      MinimizeBox = MaximizeBox = false;
-      var grid = Ui.Grid(1);
-      grid.Padding = new Padding(16);
-      Controls.Add(grid);
+      var grid = Layout(this, "Edit clip");
 
       void Field(string label, Control field) =>
          Ui.Row(grid, Ui.Strip((Ui.Label(label, 9.5f), 155), (field, 0)), 37);
@@ -214,6 +207,22 @@ internal sealed class ClipEditDialog : Form
       ClientSize = new Size(400, (int)grid.RowStyles.Cast<RowStyle>().Sum(s => s.Height) + 32);
    }
 
+   /// <summary>
+   /// Styles <paramref name="dialog"/> as a fixed dialog and returns the one-column grid that fills
+   /// it.
+   /// </summary>
+   internal static TableLayoutPanel Layout(Form dialog, string title)
+   {
+      Ui.FormStyle(dialog);
+      dialog.Text = title;
+      dialog.ShowInTaskbar = false;
+      dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+      dialog.MinimizeBox = dialog.MaximizeBox = false;
+      var grid = Ui.Grid(1);
+      grid.Padding = new Padding(16);
+      dialog.Controls.Add(grid);
+      return grid;
+   }
    /// <summary>
    /// The value is clamped because NumericUpDown rejects a Value outside Minimum–Maximum.
    /// </summary>

@@ -9,14 +9,7 @@ internal sealed class MotionDialog : Form
    {
       // Edits go to a copy, so Cancel leaves the caller's clip untouched.
       Result = clip.Copy();
-      Ui.FormStyle(this);
-      Text = "Animations";
-      ShowInTaskbar = false;
-      FormBorderStyle = FormBorderStyle.FixedDialog;
-      MinimizeBox = MaximizeBox = false;
-      var grid = Ui.Grid(1);
-      grid.Padding = new Padding(16);
-      Controls.Add(grid);
+      var grid = ClipEditDialog.Layout(this, "Animations");
 
       void Field(string label, Control field) =>
          Ui.Row(grid, Ui.Strip((Ui.Label(label, 9.5f), 155), (field, 0)), 37);
