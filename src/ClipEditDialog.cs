@@ -51,10 +51,11 @@ internal sealed class ClipEditDialog : Form
             DropDownStyle = ComboBoxStyle.DropDownList,
             AccessibleName = "Title font"
          };
-         // The clip's own font is added even if it is not installed, then de-duplicated ignoring
-         // case and sorted, so the SelectedItem assignment below can find it.
+         // The clip's own font is added even if it is not installed, first so that de-duplicating
+         // ignoring case keeps its spelling, then sorted, so the SelectedItem assignment below can
+         // find it.
          fonts.Items.AddRange(MainWindow.Fonts
-                                        .Append(clip.TitleFont)
+                                        .Prepend(clip.TitleFont)
                                         .Distinct(StringComparer.OrdinalIgnoreCase)
                                         .Order()
                                         .ToArray());

@@ -15,8 +15,9 @@ internal sealed class CropDialog:Form
         RectangleF Dest()=>Painter.Fit(layer.W,layer.H,new RectangleF(6,6,Math.Max(1,view.Width-12),Math.Max(1,view.Height-12)));
         view.Paint+=(a,e)=>{var d=Dest();e.Graphics.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;e.Graphics.DrawImage(image,d,Painter.Crop(image,CropLayer),GraphicsUnit.Pixel);using var pen=new Pen(Ui.Mint);e.Graphics.DrawRectangle(pen,d.X,d.Y,d.Width,d.Height);};
         Point anchor=default;float initialX=0,initialY=0;
-        // Offsets are measured from the press point, not accumulated per move.
-        view.MouseDown+=(a,e)=>{if(e.Button!=MouseButtons.Left||!Dest().Contains(e.Location))return;anchor=e.Location;initialX=CropLayer.CropX;initialY=CropLayer.CropY;view.Capture=true;};
+        // Offsets are measured from the press point, not accumulated per move. The control captures
+        // the mouse on any press, so a press off the picture releases it and starts no drag.
+        view.MouseDown+=(a,e)=>{if(e.Button!=MouseButtons.Left||!Dest().Contains(e.Location)){view.Capture=false;return;}anchor=e.Location;initialX=CropLayer.CropX;initialY=CropLayer.CropY;view.Capture=true;};
         view.MouseMove+=(a,e)=>{if(!view.Capture||e.Button!=MouseButtons.Left)return;var d=Dest();var crop=Painter.Crop(image,CropLayer);
             // Converts drag pixels to a fraction of the free travel; dragging right shows more of
             // the left side. E.g. image 1000 wide, crop 500, frame 250: 50 px gives 50*500/250=100

@@ -25,6 +25,8 @@ public sealed partial class MainWindow : Form
     readonly ToolTip tips = new();
 
     internal static readonly string[] Fonts = FontFamily.Families.Select(f => f.Name).Order().ToArray();
+    // The inspector's boxes share one font: disposing a box on a rebuild leaves its font alive.
+    static readonly Font boxFont = Ui.Font(10);
 
     public Scene Scene { get; private set; } = Templates.Make(0, new Assets());
     public Assets Art { get; private set; } = new();
@@ -681,7 +683,7 @@ public sealed partial class MainWindow : Form
         TextBox Text(string value, Action<string> set, bool multi = false)
         {
             int recordedGeneration = -1;
-            var box = new TextBox { Text = value, Multiline = multi, Dock = DockStyle.Fill, BackColor = Ui.Field, ForeColor = Ui.Text, BorderStyle = BorderStyle.FixedSingle, Font = Ui.Font(10), Margin = new(1, 2, 1, 2), ScrollBars = multi ? ScrollBars.Vertical : ScrollBars.None, AcceptsReturn = multi };
+            var box = new TextBox { Text = value, Multiline = multi, Dock = DockStyle.Fill, BackColor = Ui.Field, ForeColor = Ui.Text, BorderStyle = BorderStyle.FixedSingle, Font = boxFont, Margin = new(1, 2, 1, 2), ScrollBars = multi ? ScrollBars.Vertical : ScrollBars.None, AcceptsReturn = multi };
             box.Leave += (_, _) => recordedGeneration = -1;
             box.TextChanged += (_, _) =>
             {
@@ -697,7 +699,7 @@ public sealed partial class MainWindow : Form
         }
         NumericUpDown Num(float value, decimal min, decimal max, int decimals, Action<float> set)
         {
-            var n = new NumericUpDown { Minimum = min, Maximum = max, DecimalPlaces = decimals, Increment = decimals == 0 ? 1 : (decimal).1, BackColor = Ui.Field, ForeColor = Ui.Text, BorderStyle = BorderStyle.FixedSingle, Font = Ui.Font(10), Dock = DockStyle.Fill, Margin = new(1, 2, 2, 2) };
+            var n = new NumericUpDown { Minimum = min, Maximum = max, DecimalPlaces = decimals, Increment = decimals == 0 ? 1 : (decimal).1, BackColor = Ui.Field, ForeColor = Ui.Text, BorderStyle = BorderStyle.FixedSingle, Font = boxFont, Dock = DockStyle.Fill, Margin = new(1, 2, 2, 2) };
             // Setting Value outside Minimum..Maximum throws, so the stored value is clamped first.
             // It is assigned before ValueChanged is hooked, so building the panel records no undo
             // step.

@@ -71,7 +71,7 @@ public static class Painter {
                 if (l.Effect == Entrance.Pulse) {
                     // t repeats every Seconds. Alpha is 1 at the cycle ends and dips to 0.32 once
                     // t is within 0.4 of the middle.
-                    double t = ((time - l.Start) / l.Seconds) % 1, fadeAt = 0.4;
+                    double t = ((time - l.Start) / Math.Max(.05f, l.Seconds)) % 1, fadeAt = 0.4;
                     double fade = Math.Min(1, Math.Min(t, 1 - t) / fadeAt);
                     alpha = (float)(1 - 0.68 * fade);
                 }

@@ -699,7 +699,7 @@ static class Program {
             using (Bitmap logo = new(100, 50)) {
                 using (Graphics g = Graphics.FromImage(logo)) {
                     g.Clear(Color.Transparent);
-                    g.FillRectangle(new SolidBrush(Color.FromArgb(123, 232, 186)), 50, 0, 50, 50);
+                    using (var brush = new SolidBrush(Color.FromArgb(123, 232, 186))) g.FillRectangle(brush, 50, 0, 50, 50);
                 }
                 // The 100×50 logo fits 300×200 at scale 3, giving 300×150 with 25-pixel bands
                 // above and below. (202,90) maps to about (67,22), inside the coloured right half.

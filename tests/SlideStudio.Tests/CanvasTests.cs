@@ -4,7 +4,7 @@ namespace SlideStudio.Tests;
 
 /// <summary>
 /// Moving and resizing on the designer's canvas, driven through the canvas's own mouse handlers on
-/// a window as the program opens it.
+/// a window as the program opens it, and dragging a picture in the crop dialog.
 /// </summary>
 public sealed class CanvasTests : IDisposable
 {
@@ -77,6 +77,30 @@ public sealed class CanvasTests : IDisposable
         var empty = At(1270, 760);
         Drag(empty, empty);
         Assert.Null(window.Selected);
+    }
+
+    [Fact]
+    public void The_crop_dialog_moves_the_picture_only_for_a_drag_that_starts_on_it()
+    {
+        using Bitmap image = new(300, 100);
+        using CropDialog dialog = new(new Layer { Kind = LayerKind.Image, W = 100, H = 100, CropX = .5f }, image) { StartPosition = FormStartPosition.Manual, Location = new(-4000, 0), ShowInTaskbar = false };
+        dialog.Show();
+        Application.DoEvents();
+        var view = dialog.All().OfType<PictureBox>().Single();
+        // Window messages, so the control takes the mouse capture on a press as it does for a user.
+        void Drag(Point from, Point to)
+        {
+            void Send(int message, Point p, int buttons) => typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(view, [Message.Create(view.Handle, message, (IntPtr)buttons, (IntPtr)(p.Y << 16 | p.X))]);
+            Send(0x201, from, 1);
+            Send(0x200, to, 1);
+            Send(0x202, to, 0);
+        }
+        Drag(new(2, 2), new(60, 2));
+        Assert.Equal(.5f, dialog.CropLayer.CropX);
+        Point centre = new(view.Width / 2, view.Height / 2);
+        Drag(centre, new(centre.X + 20, centre.Y));
+        Assert.InRange(dialog.CropLayer.CropX, .01f, .49f);
     }
 
     public void Dispose() => window.Dispose();
