@@ -200,12 +200,7 @@ internal sealed class ClipEditDialog : Form
          Result.FadeOut = Math.Min(Frames(fadeOut), Result.Length);
          DialogResult = DialogResult.OK;
       }, true);
-      var cancel = Ui.Button("Cancel", () => DialogResult = DialogResult.Cancel);
-      Ui.Row(grid, Ui.Strip((new Panel(), 0), (cancel, 85), (apply, 85)), 40);
-      CancelButton = cancel;
-      AcceptButton = apply;
-      // The 32 px covers the grid's 16 px padding on top and bottom.
-      ClientSize = new Size(400, (int)grid.RowStyles.Cast<RowStyle>().Sum(s => s.Height) + 32);
+      Finish(this, grid, apply);
    }
 
    /// <summary>
@@ -223,6 +218,19 @@ internal sealed class ClipEditDialog : Form
       grid.Padding = new Padding(16);
       dialog.Controls.Add(grid);
       return grid;
+   }
+   /// <summary>
+   /// Adds the Cancel and <paramref name="apply"/> row to <paramref name="grid"/> and sizes
+   /// <paramref name="dialog"/> to its rows.
+   /// </summary>
+   internal static void Finish(Form dialog, TableLayoutPanel grid, Button apply)
+   {
+      var cancel = Ui.Button("Cancel", () => dialog.DialogResult = DialogResult.Cancel);
+      Ui.Row(grid, Ui.Strip((new Panel(), 0), (cancel, 85), (apply, 85)), 40);
+      dialog.CancelButton = cancel;
+      dialog.AcceptButton = apply;
+      // The 32 px covers the grid's 16 px padding on top and bottom.
+      dialog.ClientSize = new Size(400, (int)grid.RowStyles.Cast<RowStyle>().Sum(s => s.Height) + 32);
    }
    /// <summary>
    /// The value is clamped because NumericUpDown rejects a Value outside Minimum–Maximum.

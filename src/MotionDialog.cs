@@ -43,10 +43,6 @@ internal sealed class MotionDialog : Form
          Result.EntranceFrames = Math.Clamp(ClipEditDialog.Frames(length), 1, 300);
          DialogResult = DialogResult.OK;
       }, true);
-      var cancel = Ui.Button("Cancel", () => DialogResult = DialogResult.Cancel);
-      Ui.Row(grid, Ui.Strip((new Panel(), 0), (cancel, 85), (apply, 85)), 40);
-      CancelButton = cancel;
-      AcceptButton = apply;
-      ClientSize = new Size(400, (int)grid.RowStyles.Cast<RowStyle>().Sum(s => s.Height) + 32);
+      ClipEditDialog.Finish(this, grid, apply);
    }
 }
