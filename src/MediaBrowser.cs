@@ -124,12 +124,12 @@ internal sealed class MediaBrowser : Form
                 (type, 155),
                 (Ui.Button("Refresh", () => _ = Reload(), false), 84)),
             44,
-            GrowStyle.SingleCell);
+            1);
 
         var folder = Ui.Grid(1);
         folder.Padding = new Padding(0, 0, 6, 0);
-        Ui.Row(folder, Ui.Label("Folders", 10F, true), 28, GrowStyle.SingleCell);
-        Ui.Row(folder, folders, growStyle: GrowStyle.SingleCell);
+        Ui.Row(folder, Ui.Label("Folders", 10F, true), 28, 1);
+        Ui.Row(folder, folders, span: 1);
         remove = Ui.Button("Unlink folder", Unlink, false);
         Ui.Row(
             folder,
@@ -137,10 +137,10 @@ internal sealed class MediaBrowser : Form
                 (Ui.Button("Add folder…", AddFolder, false), 0),
                 (remove, 0)),
             36,
-            GrowStyle.SingleCell);
+            1);
 
         var gallery = Ui.Grid(1);
-        Ui.Row(gallery, tiles, growStyle: GrowStyle.SingleCell);
+        Ui.Row(gallery, tiles, span: 1);
         previous = Ui.Button("Previous", () => ShowPage(page - 1), false);
         next = Ui.Button("Next", () => ShowPage(page + 1), false);
         Ui.Row(
@@ -150,14 +150,14 @@ internal sealed class MediaBrowser : Form
                 (previous, 82),
                 (next, 72)),
             36,
-            GrowStyle.SingleCell);
+            1);
 
         Ui.Row(
             layout,
             Ui.Strip(
                 (folder, 228),
                 (gallery, 0)),
-            growStyle: GrowStyle.SingleCell);
+            span: 1);
 
         preview = Ui.Button("Preview", Preview, false);
         add = Ui.Button(
@@ -170,7 +170,7 @@ internal sealed class MediaBrowser : Form
                 (preview, 86),
                 (add, 155)),
             43,
-            GrowStyle.SingleCell);
+            1);
 
         tiles.LargeImageList = icons;
         // Setting SelectedNode inside BuildFolders raises AfterSelect. The flag suppresses that

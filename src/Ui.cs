@@ -26,12 +26,6 @@ public static class Ui
     public static void Row(TableLayoutPanel grid, Control c, int height = 0, int span = 1)
     { var i = grid.RowCount++; grid.RowStyles.Add(height == 0 ? new RowStyle(SizeType.Percent, 100) : new RowStyle(SizeType.Absolute, height)); grid.Controls.Add(c, 0, i); if (span > 1) grid.SetColumnSpan(c, span); }
     /// <summary>
-    /// The same row with its cell spelled as a GrowStyle; without a height the row takes the
-    /// remaining space.
-    /// </summary>
-    public static void Row(TableLayoutPanel grid, Control c, int height, GrowStyle growStyle) => Row(grid, c, height, (int)growStyle);
-    public static void Row(TableLayoutPanel grid, Control c, GrowStyle growStyle) => Row(grid, c, 0, growStyle);
-    /// <summary>
     /// A weight of 0 takes a share of the leftover width, and zero-weight columns split it evenly.
     /// Any other weight is a fixed pixel width.
     /// </summary>
@@ -47,8 +41,3 @@ public static class Ui
     public static void FormStyle(Form f) { f.BackColor = Panel; f.ForeColor = Text; f.Font = Font(); f.StartPosition = FormStartPosition.CenterParent; f.AutoScaleMode = AutoScaleMode.Dpi; }
     public static System.Drawing.Color Dark = Color.FromArgb(28, 33, 34), Panel = Color.FromArgb(36, 42, 43), Field = Color.FromArgb(50, 58, 58), Workspace = Color.FromArgb(31, 36, 38), Text = Color.FromArgb(236, 240, 236), Muted = Color.FromArgb(167, 181, 173), Mint = Color.FromArgb(164, 229, 193);
 }
-
-/// <summary>
-/// How many columns a row's control spans: SingleCell is one.
-/// </summary>
-public enum GrowStyle { SingleCell = 1 }
