@@ -36,14 +36,14 @@ public sealed class ExportDialog : Form
                 var progress = new Progress<int>(n => { if (!IsDisposed) bar.Value = n; });
                 // Asset data is gathered on the UI thread before the worker starts. Distinct
                 // copies each image only once.
-                var keys = scene.Layers.Where(l => l.Kind == LayerKind.Image)
+                var artwork = scene.Layers.Where(l => l.Kind == LayerKind.Image)
                     .Select(l => l.Asset).Distinct().Select(k => assets[k].Data).ToArray();
                 await Task.Run(() =>
                 {
                     // The export can run for minutes: give it its own assets, so redrawing
                     // the designer while it encodes can never invalidate its image cache.
                     using var exportAssets = new Assets();
-                    foreach (var data in keys) exportAssets.Add(data);
+                    foreach (var data in artwork) exportAssets.Add(data);
                     Exporter.Write(path, scene, exportAssets, time, progress, cts.Token);
                 });
             }

@@ -81,7 +81,7 @@ public static class Painter {
                 // further left.
                 if (l.Effect == Entrance.FlyUp) r.Y += (1 - eased) * s.Height * 0.16f;
                 if (l.Effect == Entrance.FlyLeft) r.X -= (1 - eased) * s.Width * 0.18f;
-                var graph = g.Save();
+                var layerState = g.Save();
                 try {
                     if (l.Effect == Entrance.Zoom) {
                         // The zoom grows from 65% to 100% around the layer centre.
@@ -121,7 +121,7 @@ public static class Painter {
                     // The motion lasts from the layer start to the end of the scene.
                     MotionPainter.Draw(g, bmp, bounds, l.Motion, l.Strength, elapsed,
                         s.Duration - l.Start, slidingIn ? l.Seconds : 0, l.PictureFrame, alpha);
-                } finally { g.Restore(graph); }
+                } finally { g.Restore(layerState); }
             }
         } finally { g.Restore(saved); }
     }

@@ -49,8 +49,8 @@ static class Program {
                 }
                 Check(number.Text == "07", "Quick group text editor");
 
-                slide.ExportSelection(zq("Round 07.png"));
-                using (Bitmap tight = new(zq("Round 07.png"))) {
+                slide.ExportSelection(Output("Round 07.png"));
+                using (Bitmap tight = new(Output("Round 07.png"))) {
                     // Export crops to the badge, allowing a pixel or two either way for edge
                     // rounding.
                     Check(tight.Width is >= 179 and <= 182 && tight.Height is >= 179 and <= 182, "Badge tight bounds");
@@ -65,23 +65,23 @@ static class Program {
                 Check(first[0].GroupId != second[0].GroupId && second.Single(l => l.Name == "Round number").Text == "01",
                     "Independent group instances");
                 slide.InsertGroupFile(Path.Combine(ReusableGroups.Starters, "Game lower third.sggroup"));
-                slide.ExportSelection(zq("Game lower third.png"));
+                slide.ExportSelection(Output("Game lower third.png"));
 
                 // Takes up to two ungrouped layers other than the background, plus an image layer,
                 // so the saved group has to bundle artwork.
                 var custom = slide.Scene.Layers.Where(l => string.IsNullOrEmpty(l.GroupId) && l.Id != slide.Scene.BackgroundLayerId).Take(2).ToList();
                 var image = slide.Scene.Layers.First(l => l.Kind == LayerKind.Image && l.Id != slide.Scene.BackgroundLayerId);
                 if (!custom.Contains(image)) custom.Add(image);
-                slide.CreateAndSaveGroup(zq("My artwork.sggroup"), custom, "My artwork");
-                slide.InsertGroupFile(zq("My artwork.sggroup"));
+                slide.CreateAndSaveGroup(Output("My artwork.sggroup"), custom, "My artwork");
+                slide.InsertGroupFile(Output("My artwork.sggroup"));
                 var copy = slide.Unit(slide.Selected);
                 // The inserted copy has the same layer count, all new IDs, and still points at the
                 // same asset.
                 Check(copy.Count == custom.Count && copy.All(l => !custom.Any(m => m.Id == l.Id)) &&
                     copy.Any(l => l.Asset == image.Asset), "Bundled artwork and new IDs");
 
-                ProjectFile.Save(zq("Edited groups.sgslide"), slide.Scene, slide.Art);
-                var (opened, assets) = ProjectFile.Open(zq("Edited groups.sgslide"));
+                ProjectFile.Save(Output("Edited groups.sgslide"), slide.Scene, slide.Art);
+                var (opened, assets) = ProjectFile.Open(Output("Edited groups.sgslide"));
                 using (assets) {
                     Check(opened.Layers.Count(l => l.GroupId == number.GroupId) == first.Count &&
                         opened.Layers.Single(l => l.Id == number.Id).Text == "07", "Project group round trip");
@@ -97,8 +97,8 @@ static class Program {
                 // 320×180 project, so fit and fill give different frames.
                 VideoRenderer.Tool("ffmpeg", ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i",
                     "color=c=0x2399aa:s=160x240:d=1:r=30", "-c:v", "libx264", "-pix_fmt", "yuv420p",
-                    zq("portrait.mp4")]).GetAwaiter().GetResult();
-                Clip movie = VideoRenderer.Import(zq("portrait.mp4"), workspace).GetAwaiter().GetResult();
+                    Output("portrait.mp4")]).GetAwaiter().GetResult();
+                Clip movie = VideoRenderer.Import(Output("portrait.mp4"), workspace).GetAwaiter().GetResult();
                 Check(movie.FillFrame, "New video fill default");
                 using (ClipEditDialog edit = new(movie, 720)) {
                     ShowTest(edit);
@@ -130,10 +130,10 @@ static class Program {
                         // render would be reused.
                         Check(MotionVideo.CacheName(project, styled) != MotionVideo.CacheName(project, title),
                             "Title cache invalidation");
-                        workspace.Save(zq("Title and framing.sgclip"), project);
+                        workspace.Save(Output("Title and framing.sgclip"), project);
                         VideoWorkspace reopened = new();
                         try {
-                            VideoProject loaded = reopened.Open(zq("Title and framing.sgclip"));
+                            VideoProject loaded = reopened.Open(Output("Title and framing.sgclip"));
                             // Items keep their order: 0 is the fitted clip, 1 the default-fill
                             // import and 3 the styled title.
                             Check(!loaded.Items[0].FillFrame && loaded.Items[1].FillFrame && loaded.Items[3].TitleFont == "Georgia" &&
@@ -141,11 +141,11 @@ static class Program {
                                 "Video style round trip");
                             // Runs on the thread pool so any continuation inside Render does not
                             // need the UI thread that is blocked here.
-                            Task.Run(() => VideoRenderer.Render(loaded, reopened, zq("Title and framing.mp4"))).GetAwaiter().GetResult();
+                            Task.Run(() => VideoRenderer.Render(loaded, reopened, Output("Title and framing.mp4"))).GetAwaiter().GetResult();
                             for (int i = 0; i < 3; i++) {
-                                string capture = zq($"framing-{i}.png");
+                                string capture = Output($"framing-{i}.png");
                                 VideoRenderer.Tool("ffmpeg", ["-v", "error", "-nostdin", "-y", "-ss", $"{i}.5", "-i",
-                                    zq("Title and framing.mp4"), "-frames:v", "1", capture]).GetAwaiter().GetResult();
+                                    Output("Title and framing.mp4"), "-frames:v", "1", capture]).GetAwaiter().GetResult();
                                 using Bitmap frame = new(capture);
                                 // If the first clip plays first: 160×240 fitted into 320×180
                                 // scales by 180/240 = 0.75 to 120×180. That leaves 100-pixel side
@@ -164,17 +164,17 @@ static class Program {
                                 // show the red title.
                                 Check((i == 0) ? red == 0 : red > 80, "Styled text in rendered output " + i);
                             }
-                            File.WriteAllText(zq("groups-result.txt"), "PASS");
+                            File.WriteAllText(Output("groups-result.txt"), "PASS");
                             return 0;
                         } finally { reopened.Dispose(); }
                     }
                 }
             } finally { slide.Dispose(); }
         } catch (Exception exception) {
-            File.WriteAllText(zq("groups-result.txt"), exception.ToString()); return 1;
+            File.WriteAllText(Output("groups-result.txt"), exception.ToString()); return 1;
         }
         // Every output of this check goes in the verification folder.
-        string zq(string name) => Path.Combine(folder, name);
+        string Output(string name) => Path.Combine(folder, name);
     }
 
     /// <summary>
@@ -364,12 +364,12 @@ static class Program {
                         openedScene.Layers.Any(l => l.Kind == LayerKind.Image && openedAssets[l.Asset].Data.Length == 0))
                         throw new Exception("Project round-trip failed.");
                     using Bitmap reopened = Painter.Frame(openedScene, openedAssets, openedScene.Duration);
-                    using var epng = new MemoryStream();
-                    reopened.Save(epng, ImageFormat.Png);
-                    using var opng = new MemoryStream();
-                    expected.Save(opng, ImageFormat.Png);
+                    using var reopenedPng = new MemoryStream();
+                    reopened.Save(reopenedPng, ImageFormat.Png);
+                    using var expectedPng = new MemoryStream();
+                    expected.Save(expectedPng, ImageFormat.Png);
                     // The reopened frame must encode to the same PNG bytes as the original.
-                    if (!epng.ToArray().SequenceEqual(opng.ToArray()))
+                    if (!reopenedPng.ToArray().SequenceEqual(expectedPng.ToArray()))
                         throw new Exception("Round-trip pixels changed.");
                 }
             }
@@ -640,9 +640,9 @@ static class Program {
                         using (artSnapshot) Require(sceneSnapshot.Layers.First(l => l.Kind == LayerKind.Text).Text ==
                             "Latest embedded save", "Saved embedded slide missing from recovered timeline.");
                     }
-                    foreach (var (makeClip, audioName) in new[] { (lastClip, "input-a.mp4"), (music, "soundtrack.mp3") })
-                        Require(File.ReadAllBytes(reopened.PathFor(makeClip.File)).SequenceEqual(
-                            File.ReadAllBytes(Path.Combine(folder, audioName))), "Embedded media differs.");
+                    foreach (var (clip, input) in new[] { (lastClip, "input-a.mp4"), (music, "soundtrack.mp3") })
+                        Require(File.ReadAllBytes(reopened.PathFor(clip.File)).SequenceEqual(
+                            File.ReadAllBytes(Path.Combine(folder, input))), "Embedded media differs.");
                 }
                 if (original != null) Require(original.SequenceEqual(File.ReadAllBytes(draft.Original)), "Original changed.");
             }
@@ -870,8 +870,8 @@ static class Program {
         picture.CropZoom = 2; picture.CropX = 1;
         string copy = Path.Combine(folder, "thumbnail-copy.sgslide");
         ProjectFile.Save(copy, win.Scene, win.Art);
-        var (opened, assets2) = ProjectFile.Open(copy);
-        using (assets2) using (Bitmap rendered = Painter.Frame(opened, assets2, opened.Duration)) {
+        var (opened, openedAssets) = ProjectFile.Open(copy);
+        using (openedAssets) using (Bitmap rendered = Painter.Frame(opened, openedAssets, opened.Duration)) {
             // CropZoom 2 with CropX 1 is expected to put the blue right third of the 180×60 image
             // at the frame's centre.
             if (rendered.GetPixel((int)(picture.X + picture.W / 2), (int)(picture.Y + picture.H / 2)).B < 240)

@@ -47,16 +47,16 @@ internal sealed class StyleDialog : Form
         grid.Padding = new Padding(12);
         Controls.Add(grid);
         Ui.Row(grid, sample, 0);
-        mf("Windows font", fonts);
+        Field("Windows font", fonts);
         fonts.Items.AddRange(MainWindow.Fonts);
-        mf("Size (px)", Ui.Strip((size, 0), (bold, 100)));
-        mf("Fill color", ColorField("Fill"));
-        mf("Outline color", ColorField("Outline"));
-        mf("Outline width (px)", outline);
+        Field("Size (px)", Ui.Strip((size, 0), (bold, 100)));
+        Field("Fill color", ColorField("Fill"));
+        Field("Outline color", ColorField("Outline"));
+        Field("Outline width (px)", outline);
         Ui.Row(grid, shadow, 26);
-        mf("Shadow color", ColorField("Shadow"));
-        mf("Offset (px)", Ui.Strip((Ui.Label("X", 9.5f), 24), (dx, 0), (Ui.Label("  Y", 9.5f), 30), (dy, 0)));
-        mf("Softness (px)", Ui.Strip((blur, 0), (Ui.Label("  Opacity (%)", 9.5f), 93), (opacity, 0)));
+        Field("Shadow color", ColorField("Shadow"));
+        Field("Offset (px)", Ui.Strip((Ui.Label("X", 9.5f), 24), (dx, 0), (Ui.Label("  Y", 9.5f), 30), (dy, 0)));
+        Field("Softness (px)", Ui.Strip((blur, 0), (Ui.Label("  Opacity (%)", 9.5f), 93), (opacity, 0)));
         Ui.Row(grid, Ui.Strip((Ui.Button("Open style…", () => FileAction(false)), 0), (Ui.Button("Save style as…", () => FileAction(true)), 0)), 39);
         var apply = Ui.Button("Apply style", () => DialogResult = DialogResult.OK, true);
         var cancel = Ui.Button("Cancel", () => DialogResult = DialogResult.Cancel);
@@ -90,7 +90,7 @@ internal sealed class StyleDialog : Form
         };
 
         // Each labelled row has a fixed 123 px label column and a field that fills the rest.
-        void mf(string label, Control field) => Ui.Row(grid, Ui.Strip((Ui.Label(label, 9.5f), 123), (field, 0)), 33);
+        void Field(string label, Control field) => Ui.Row(grid, Ui.Strip((Ui.Label(label, 9.5f), 123), (field, 0)), 33);
     }
 
     private Control ColorField(string name)
@@ -135,10 +135,10 @@ internal sealed class StyleDialog : Form
         SetColor("Fill", s.Fill); SetColor("Outline", s.Stroke);
         // With no shadow, the default TextShadow fills the controls while the checkbox stays
         // unchecked.
-        var z = s.Shadow ?? new TextShadow();
+        var values = s.Shadow ?? new TextShadow();
         shadow.Checked = s.Shadow is not null;
-        dx.Value = z.X; dy.Value = z.Y; blur.Value = z.Blur; opacity.Value = z.Opacity;
-        SetColor("Shadow", z.Color);
+        dx.Value = values.X; dy.Value = values.Y; blur.Value = values.Blur; opacity.Value = values.Opacity;
+        SetColor("Shadow", values.Color);
     }
 
     private void FileAction(bool save)
