@@ -143,7 +143,7 @@ internal sealed class Autosave : IDisposable
         }
         // This is the last cancellation point. Once the manifest is replaced, pruning always runs.
         token.ThrowIfCancellationRequested();
-        ProjectFile.Atomic(Path.Combine(folder, "project.json"), temp =>
+        ProjectFile.Atomic(Path.Combine(folder, RecoveryStore.Manifest), temp =>
         {
             using var file = File.Create(temp);
             file.Write(json);
@@ -176,7 +176,7 @@ internal sealed class Autosave : IDisposable
         {
             // The manifest is deleted before the lease is released, so a folder left behind holds
             // no project.json.
-            try { File.Delete(Path.Combine(stored, "project.json")); }
+            try { File.Delete(Path.Combine(stored, RecoveryStore.Manifest)); }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
             lease.Dispose(); lease = null;
             RecoveryStore.RemoveOwnedFolder(stored);

@@ -90,9 +90,9 @@ internal sealed class ClipTimeline : Control
       {
          int x = (int)X(frame);
          g.DrawLine(grid, x, Ruler - 4, x, Height);
-         TimeSpan stamp = TimeSpan.FromSeconds(frame / 30d);
+         TimeSpan stamp = TimeSpan.FromSeconds(frame / (double)VideoProject.Fps);
          TextRenderer.DrawText(g, stamp.ToString(
-            frame >= 30 * 3600 ? @"h\:mm\:ss" : @"m\:ss"),
+            frame >= VideoProject.Fps * 3600 ? @"h\:mm\:ss" : @"m\:ss"),
             small, new Point((int)X(frame) + 2, 6), Ui.Muted);
       }
 

@@ -111,7 +111,7 @@ internal static class MotionVideo {
                             // The slide is drawn into the frame-sized bitmap at the clip's time.
                             using var g = Graphics.FromImage(bmp);
                             g.Clear(Color.Black);
-                            Painter.Draw(g, scene, assets!, Painter.Fit(scene.Width, scene.Height, frame), (c.In + i) / 30.0, true);
+                            Painter.Draw(g, scene, assets!, Painter.Fit(scene.Width, scene.Height, frame), (c.In + i) / (double)VideoProject.Fps, true);
                         }
                         if (decoder is not null && !decoderFinished) {
                             // A short read means the decoder has ended. Once it is finished, bmp
@@ -127,8 +127,8 @@ internal static class MotionVideo {
                             g.InterpolationMode = InterpolationMode.HighQualityBilinear;
                             // The span is at least 2 frames, minus one. For example, a length of
                             // 90 gives 89/30 s.
-                            MotionPainter.Draw(g, bmp, frame, c.Motion, c.Strength, (c.MotionOffset + i) / 30.0,
-                                (Math.Max(2, c.MotionSpan > 0 ? c.MotionSpan : c.Length) - 1) / 30.0, c.WhipSlide ? c.EntranceFrames / 30.0 : 0,
+                            MotionPainter.Draw(g, bmp, frame, c.Motion, c.Strength, (c.MotionOffset + i) / (double)VideoProject.Fps,
+                                (Math.Max(2, c.MotionSpan > 0 ? c.MotionSpan : c.Length) - 1) / (double)VideoProject.Fps, c.WhipSlide ? c.EntranceFrames / (double)VideoProject.Fps : 0,
                                 c.IsVisual, 1f);
                         }
                         Transfer(c.HasMotion ? raster : bmp, pixels, false);
@@ -163,7 +163,7 @@ internal static class MotionVideo {
     /// This converts frames to seconds at 30 fps in the invariant culture, so the decimal point is
     /// always '.'. For example, 45 gives "1.5".
     /// </summary>
-    private static string Sec(int frames) => (frames / 30.0).ToString("0.#########", System.Globalization.CultureInfo.InvariantCulture);
+    private static string Sec(int frames) => (frames / (double)VideoProject.Fps).ToString("0.#########", System.Globalization.CultureInfo.InvariantCulture);
 
     private static Process ProcessFor(bool writer, IEnumerable<string> arguments) {
         var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Encoder", "ffmpeg.exe")) {

@@ -17,7 +17,7 @@ internal static class VideoRenderer
     /// <summary>
     /// Frames at 30 fps as invariant seconds; 45 frames gives "1.5".
     /// </summary>
-    static string Seconds(int frames) => (frames / 30.0).ToString("0.#########", Inv);
+    static string Seconds(int frames) => (frames / (double)VideoProject.Fps).ToString("0.#########", Inv);
 
     internal static async Task<string> Tool(string tool, IEnumerable<string> args,
         CancellationToken token = default, Action<string>? progress = null)
@@ -89,7 +89,7 @@ internal static class VideoRenderer
                 try
                 {
                     clip.Name = scene.Title;
-                    clip.SourceFrames = clip.Length = scene.Duration * 30;
+                    clip.SourceFrames = clip.Length = scene.Duration * VideoProject.Fps;
                 }
                 finally { assets?.Dispose(); }
                 return clip;
@@ -125,7 +125,7 @@ internal static class VideoRenderer
                 // 1.
                 if (!double.IsFinite(duration) || duration <= 0 || duration > 86_400)
                     throw new InvalidDataException("The media duration could not be used.");
-                clip.SourceFrames = clip.Length = Math.Max(1, (int)Math.Round(duration * 30));
+                clip.SourceFrames = clip.Length = Math.Max(1, (int)Math.Round(duration * VideoProject.Fps));
             }
             return clip;
         }
