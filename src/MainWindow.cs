@@ -608,17 +608,17 @@ public sealed partial class MainWindow : Form
             if (key == Keys.Space) { TogglePlay(); return true; }
             var code = key & Keys.KeyCode;
             // Holding Shift nudges 10 px instead of 1.
-            var step = ((int)key & (int)Keys.Shift) != 0 ? 10 : 1;
+            var step = (key & Keys.Shift) != 0 ? 10 : 1;
             var selected = Selected;
             if (selected is { Locked: false } && code is Keys.Left or Keys.Right or Keys.Up or Keys.Down)
             {
                 // The key is still reported as handled, so arrows on a locked group do nothing
                 // instead of moving focus.
                 if (Unit(selected).Any(m => m.Locked)) return true;
-                Checkpoint(); var l = selected;
+                Checkpoint();
                 var dx = code == Keys.Right ? step : code == Keys.Left ? -step : 0;
                 var dy = code == Keys.Down ? step : code == Keys.Up ? -step : 0;
-                Nudge(l, dx, dy);
+                Nudge(selected, dx, dy);
                 ShowProperties(); canvas.Invalidate(); return true;
             }
         }
@@ -629,7 +629,7 @@ public sealed partial class MainWindow : Form
     {
         var manual = Path.Combine(AppContext.BaseDirectory, "SOLVERO Slide Studio User Manual.pdf");
         // Mono's shell execute runs the file itself; elsewhere than Windows the desktop's opener does.
-        try { System.Diagnostics.Process.Start(Compat.Windows ? new ProcessStartInfo(manual) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + manual + "\"") { UseShellExecute = false }); }
+        try { Process.Start(Compat.Windows ? new ProcessStartInfo(manual) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + manual + "\"") { UseShellExecute = false }); }
         catch (Exception ex) { MessageBox.Show(owner, ex.Message, "User manual"); }
     }
 
@@ -699,7 +699,7 @@ public sealed partial class MainWindow : Form
         }
         NumericUpDown Num(float value, decimal min, decimal max, int decimals, Action<float> set)
         {
-            var n = new NumericUpDown { Minimum = min, Maximum = max, DecimalPlaces = decimals, Increment = decimals == 0 ? 1 : (decimal).1, BackColor = Ui.Field, ForeColor = Ui.Text, BorderStyle = BorderStyle.FixedSingle, Font = boxFont, Dock = DockStyle.Fill, Margin = new(1, 2, 2, 2) };
+            var n = new NumericUpDown { Minimum = min, Maximum = max, DecimalPlaces = decimals, Increment = decimals == 0 ? 1 : .1M, BackColor = Ui.Field, ForeColor = Ui.Text, BorderStyle = BorderStyle.FixedSingle, Font = boxFont, Dock = DockStyle.Fill, Margin = new(1, 2, 2, 2) };
             // Setting Value outside Minimum..Maximum throws, so the stored value is clamped first.
             // It is assigned before ValueChanged is hooked, so building the panel records no undo
             // step.

@@ -88,7 +88,7 @@ static class Program {
                 }
                 // Deserializing "{}" yields the defaults that older files without these properties
                 // get.
-                var older = JsonSerializer.Deserialize<Clip>("{}", (JsonSerializerOptions?)null)!;
+                var older = JsonSerializer.Deserialize<Clip>("{}")!;
                 Check(!older.FillFrame && older.TitleSize == 0 && older.TitleColor == "#FFFFFF" &&
                     older.TitleFont == "Segoe UI", "Old project defaults");
 
@@ -756,8 +756,9 @@ static class Program {
                 Layer chip = new() { Text = "Game Night", X = 10, Y = 10, W = 385, H = 128 };
                 visual.Apply(chip);
                 Scene scene = new() { Width = 410, Height = 150, Layers = [chip] };
-                using Bitmap shadowed = Painter.Frame(scene, art, 1), plain = ((Func<Scene, Bitmap>)(_ => {
-                    chip.Shadow = null; return Painter.Frame(scene, art, 1); }))(scene);
+                using Bitmap shadowed = Painter.Frame(scene, art, 1);
+                chip.Shadow = null;
+                using Bitmap plain = Painter.Frame(scene, art, 1);
                 int changed = 0;
                 for (int y = 0; y < shadowed.Height; y++) for (int x = 0; x < shadowed.Width; x++)
                         if (shadowed.GetPixel(x, y) != plain.GetPixel(x, y)) changed++;

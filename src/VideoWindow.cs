@@ -267,8 +267,7 @@ internal sealed class VideoWindow : Form
         Check(!firstStream.ToArray().SequenceEqual(peakStream.ToArray()), "Slide motion did not change the chips: " + motion);
       }
     }
-    string countdownExample = Path.Combine(AppContext.BaseDirectory, "Examples", "The List - Editable Countdown.sgclip");
-    await OpenAsync(countdownExample);
+    await OpenAsync(CountdownExample);
     debounce.Stop();
     Check(Project.End == 900 && Project.Items.Count(c => c.Kind == ClipKind.Slide) == 7,
           "The countdown did not reopen as seven editable scenes.");
@@ -318,8 +317,8 @@ internal sealed class VideoWindow : Form
       try
       {
         editor.SelectLayer(editor.Scene.Layers.Single(l => l.Name == "Fact"));
-        Program.All(editor).OfType<TextBox>().First(t => t.Multiline).Text = "Edited countdown fact";
-        Program.All(editor).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+        editor.All().OfType<TextBox>().First(t => t.Multiline).Text = "Edited countdown fact";
+        editor.All().OfType<Button>().Single(b => b.Text == "Save").PerformClick();
       }
       catch (Exception ex) { editFailure = ex; }
       editor.Close();
@@ -375,7 +374,7 @@ internal sealed class VideoWindow : Form
       try
       {
         editor.SelectLayer(editor.Scene.Layers.First(l => l.Kind == LayerKind.Text));
-        var text = Program.All(editor).OfType<TextBox>().First(t => t.Multiline);
+        var text = editor.All().OfType<TextBox>().First(t => t.Multiline);
         text.Text = "First embedded save";
         Program.Require(editor.SaveRecoveryTest(), "First embedded save failed.");
         text.Text = "Latest embedded save";
@@ -765,7 +764,7 @@ internal sealed class VideoWindow : Form
     {
       // This converts player milliseconds back to frames: at 30 fps, 1500 ms gives frame 45. The
       // result is clamped so the playhead never passes End.
-      head = Math.Clamp((int)Math.Round(player.Time * (long)VideoProject.Fps / 1000d), 0, Project.End);
+      head = Math.Clamp((int)Math.Round(player.Time * VideoProject.Fps / 1000d), 0, Project.End);
       Times();
     }
   }
@@ -882,14 +881,14 @@ internal sealed class VideoWindow : Form
     if (part == DragPart.Move)
     {
       if (c.IsVisual) Project.MoveVisual(c, value);
-      else c.At = Math.Clamp(c.At + value, 0, 2592000 - c.Length);
+      else c.At = Math.Clamp(c.At + value, 0, VideoProject.MaxFrames - c.Length);
     }
     else if (part == DragPart.In)
     {
       // Trimming In never moves In below 0 for timed sources, never moves At below 0 for
       // non-visual clips, and always leaves Length at least 1. For example, with In 10 and Length
       // 90, value -20 gives delta -10 (In 0, Length 100), and value 200 gives delta 89 (Length 1).
-      int minimum = c.IsTimedSource ? -c.In : -2592000;
+      int minimum = c.IsTimedSource ? -c.In : -VideoProject.MaxFrames;
       if (!c.IsVisual) minimum = Math.Max(minimum, -c.At);
       int delta = Math.Clamp(value, minimum, c.Length - 1);
       if (c.IsTimedSource) c.In += delta;
@@ -901,7 +900,7 @@ internal sealed class VideoWindow : Form
       // A timed source cannot run past its remaining frames: with SourceFrames 300 and In 30,
       // Length is capped at 270.
       c.Length = Math.Clamp(c.Length + value, 1,
-                            c.IsTimedSource ? c.SourceFrames - c.In : 2592000);
+                            c.IsTimedSource ? c.SourceFrames - c.In : VideoProject.MaxFrames);
     }
     // Fades are clamped so they never exceed a shortened clip.
     c.FadeIn = Math.Min(c.FadeIn, c.Length);
